@@ -6,6 +6,7 @@
  * from the running mono when this library is loaded. */
 #include <pthread.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/socket.h>
@@ -33,10 +34,7 @@ static int listen_on(const char *pipeName, unsigned int backlog)
     memset(&addr, 0, sizeof(addr));
     addr.sun_family = AF_UNIX;
     if (tmp == NULL || *tmp == '\0') tmp = "/tmp";
-    strncpy(addr.sun_path, tmp, sizeof(addr.sun_path) - 1);
-    if (addr.sun_path[strlen(addr.sun_path) - 1] != '/') strncat(addr.sun_path, "/", sizeof(addr.sun_path) - strlen(addr.sun_path) - 1);
-    strncat(addr.sun_path, "CoreFxPipe_", sizeof(addr.sun_path) - strlen(addr.sun_path) - 1);
-    strncat(addr.sun_path, name ? name + 1 : pipeName, sizeof(addr.sun_path) - strlen(addr.sun_path) - 1);
+    snprintf(addr.sun_path, sizeof(addr.sun_path), "%s%sCoreFxPipe_%s", tmp, tmp[strlen(tmp) - 1] == '/' ? "" : "/", name ? name + 1 : pipeName);
 
     fd = socket(AF_UNIX, SOCK_STREAM, 0);
     if (fd < 0) return -1;
@@ -84,13 +82,8 @@ intptr_t CreateNamedPipe(const char *pipeName, uint32_t dwOpenMode, uint32_t dwP
 int ConnectNamedPipe(intptr_t hNamedPipe, void *lpOverlapped)
 {
     int client = accept(listener, NULL, NULL);
+    int connected = client >= 0 && dup2(client, (int)hNamedPipe) >= 0;
 
-    if (client < 0) return 0;
-    if (dup2(client, (int)hNamedPipe) < 0)
-    {
-        close(client);
-        return 0;
-    }
-    close(client);
-    return 1;
+    if (client >= 0) close(client);
+    return connected;
 }

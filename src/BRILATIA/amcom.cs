@@ -96,11 +96,11 @@ namespace BRILATIA
             m_FrequencyMin = Convert.ToInt32(min);
             m_FrequencyMax = Convert.ToInt32(max);
 
-            int gpuCount = BoundedCount(4, message.GpuTemps);
-            m_TemperatureGpu0 = gpuCount > 0 ? Convert.ToInt32(message.GpuTemps[0]) : 0;
-            m_TemperatureGpu1 = gpuCount > 1 ? Convert.ToInt32(message.GpuTemps[1]) : 0;
-            m_TemperatureGpu2 = gpuCount > 2 ? Convert.ToInt32(message.GpuTemps[2]) : 0;
-            m_TemperatureGpu3 = gpuCount > 3 ? Convert.ToInt32(message.GpuTemps[3]) : 0;
+            if (BoundedCount(4, message.GpuTemps) < 4) { message.GpuTemps = new double[4]; }
+            m_TemperatureGpu0 = Convert.ToInt32(message.GpuTemps[0]);
+            m_TemperatureGpu1 = Convert.ToInt32(message.GpuTemps[1]);
+            m_TemperatureGpu2 = Convert.ToInt32(message.GpuTemps[2]);
+            m_TemperatureGpu3 = Convert.ToInt32(message.GpuTemps[3]);
 
             m_LanguageId = message.LanguageId;
 
