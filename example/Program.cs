@@ -42,7 +42,7 @@ namespace Example
         {
             try
             {
-                return Convert.ToString(getter.Invoke(amcom, args)).TrimEnd('\0');
+                return Convert.ToString(getter.Invoke(amcom, args));
             }
             catch (TargetInvocationException e)
             {

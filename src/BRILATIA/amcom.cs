@@ -71,6 +71,8 @@ namespace BRILATIA
                     max = message.CoreTemps[i];
                 }
             }
+
+            if (min > 99998) { min = 0; }
             m_TemperatureCpuMin = Convert.ToInt32(min);
             m_TemperatureCpuMax = Convert.ToInt32(max);
 
@@ -402,12 +404,12 @@ namespace BRILATIA
 
         public string GetCpuString0()
         {
-            return new string(m_LastMessage.CpuString0);
+            return new string(m_LastMessage.CpuString0).TrimEnd('\0');
         }
 
         public string GetCpuString1()
         {
-            return new string(m_LastMessage.CpuString1);
+            return new string(m_LastMessage.CpuString1).TrimEnd('\0');
         }
 
         public int GetLineCount()
@@ -505,6 +507,7 @@ namespace BRILATIA
             {
                 m_PipeServer.Stop();
                 m_PipeServer = null;
+                m_bIsLoaded = false;
             }
         }
     }

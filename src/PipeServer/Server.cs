@@ -74,9 +74,8 @@ namespace PipeServer
 
                 while (true)
                 {
-                    // The listener is replaced whenever it is not alive or not in the Running
-                    // state.
-                    if (!listenThread.IsAlive || listenThread.ThreadState != ThreadState.Running)
+                    // The listener is replaced whenever it is no longer alive.
+                    if (!listenThread.IsAlive)
                     {
                         listenThread = new Thread(ListenForClients);
                         listenThread.Start();
@@ -109,8 +108,9 @@ namespace PipeServer
                     }
                     int success = ConnectNamedPipe(clientHandle, IntPtr.Zero);
 
-                    // Zero means no client was connected. The loop then creates a fresh instance.
-                    if (success == 0) continue;
+                    // Zero means no client was connected. The instance is closed and the loop
+                    // creates a fresh one.
+                    if (success == 0) { clientHandle.Close(); continue; }
 
                     Client c = new Client();
                     c.handle = clientHandle;
@@ -176,7 +176,7 @@ namespace PipeServer
                         message.Version = 1;
                         message.AliveCounter = 3;
                         message.LanguageId = 0;
-                        MessageReceived(c, ref message);
+                        if (MessageReceived != null) MessageReceived(c, ref message);
                         continue;
                 }
             }
@@ -198,8 +198,20 @@ namespace PipeServer
                 byte[] messageBytes = encoder.GetBytes(message);
                 foreach (Client c in clients)
                 {
-                    c.stream.Write(messageBytes, 0, messageBytes.Length);
-                    c.stream.Flush();
+                    // A client whose read thread has not opened its stream yet, or that has gone,
+                    // is skipped.
+                    if (c.stream == null) continue;
+                    try
+                    {
+                        c.stream.Write(messageBytes, 0, messageBytes.Length);
+                        c.stream.Flush();
+                    }
+                    catch (IOException)
+                    {
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                 }
             }
         }
@@ -212,6 +224,16 @@ namespace PipeServer
             observerThread = null;
             listenThread.Abort();
             listenThread = null;
+            running = false;
+
+            // Closing the streams ends the clients' read threads, which then close the handles.
+            lock (clients)
+            {
+                foreach (Client c in clients)
+                {
+                    if (c.stream != null) c.stream.Close();
+                }
+            }
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]

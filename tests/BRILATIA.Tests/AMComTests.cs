@@ -12,7 +12,7 @@ using Xunit.Sdk;
 
 namespace BRILATIA.Tests
 {
-    // AMCom can be initialized once a process, so all tests share one; TerminateThreads runs last.
+    // AMCom can be initialized once until TerminateThreads, so all tests share one; TerminateThreads runs last.
     public class AMComFixture
     {
         public readonly AMCom AMCom = new AMCom();
@@ -133,8 +133,8 @@ namespace BRILATIA.Tests
             Assert.Equal(new[] { 35, 0, 40, 0 }, new[] { amcom.GetHddTemp(0), amcom.GetHddTemp(1), amcom.GetHddTemp(15), amcom.GetHddTemp(16) });
             Assert.Equal(new[] { "SSD 1", "HDD 16", "", "" }, new[] { amcom.GetHddModel(0), amcom.GetHddModel(15), amcom.GetHddModel(1), amcom.GetHddModel(16) });
             Assert.Equal(new[] { 12.5, 65.5, 8.25, 51.5 }, new[] { amcom.GetCpuLoad(), amcom.GetCpuPower(), amcom.GetRamLoad(), amcom.GetRamLoadPercent() });
-            Assert.Equal("Test CPU", amcom.GetCpuString0().TrimEnd('\0'));
-            Assert.Equal("A CPU of 16 char", amcom.GetCpuString1().TrimEnd('\0'));
+            Assert.Equal("Test CPU", amcom.GetCpuString0());
+            Assert.Equal("A CPU of 16 char", amcom.GetCpuString1());
             Assert.Equal(1, amcom.UseSmallFonts());
             Assert.Equal(new[] { 5, 3, 0x8001, 3, 7, message.AliveCounter, 4, 2, 9 }, new[] { amcom.GetGpuMask(), amcom.GetFanMask(), amcom.GetHddMask(), amcom.GetCoreCount(), amcom.GetVersion(), amcom.GetAliveCounter(), amcom.GetSettingsCounter(), amcom.GetSkin(), amcom.GetLanguageId() });
             Assert.Equal("°C", amcom.GetTemperatureUnit());
