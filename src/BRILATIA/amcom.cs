@@ -1,6 +1,3 @@
-using BRILATIA.Properties;
-using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 using PipeServer;
 using System;
 using System.CodeDom.Compiler;
@@ -8,15 +5,14 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Resources;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace BRILATIA
 {
     // ReSharper disable once InconsistentNaming
     [ComVisible(true)]
-    [ProgIdAttribute("BRILATIA.AMCom")]
-    [GuidAttribute("35576a11-b30d-4ac1-b02d-d3d686247eb5")]
+    [ProgId("BRILATIA.AMCom")]
+    [Guid("35576a11-b30d-4ac1-b02d-d3d686247eb5")]
     [ClassInterface(ClassInterfaceType.None)]
     public class AMCom
     {
