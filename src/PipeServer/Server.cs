@@ -135,7 +135,6 @@ namespace PipeServer
             c.stream = new FileStream(c.handle, FileAccess.ReadWrite, BUFFER_SIZE, true);
 
             byte[] messageBytes = new byte[BUFFER_SIZE];
-            ASCIIEncoding encoder = new ASCIIEncoding();
 
             while (true)
             {
